@@ -325,6 +325,7 @@ namespace SubDMeshTools
                         break;
 
                     case BrushMode.Flatten:
+                    case BrushMode.Scrape:
                         // The plane is unset when no vertices were gathered; such vertices are
                         // skipped rather than projected.
                         if (!flattenPlane.IsValid) continue;
