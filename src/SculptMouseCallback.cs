@@ -82,10 +82,11 @@ namespace SubDMeshTools
             if (t < 0)
                 return false;
 
-            LastHitPoint = ray.PointAt(t);
+            Point3d center = ray.PointAt(t);
+            LastHitPoint = center;
             if (beginStroke)
                 BeginStroke();
-            ApplyBrush(e.View.Document, ray.PointAt(t), e.CtrlKeyDown, viewport.CameraDirection, CurrentMode);
+            ApplyBrush(e.View.Document, center, e.CtrlKeyDown, viewport.CameraDirection, CurrentMode);
             e.Cancel = true;
             return true;
         }

@@ -26,15 +26,15 @@ namespace Grasshopper.Kernel
     /// </summary>
     public class GH_Param
     {
-        internal GH_Param(string kind, string name, object? defaultValue)
+        internal GH_Param(string kind, GH_ParamAccess access, object? defaultValue)
         {
             Kind = kind;
-            Name = name;
+            Access = access;
             Default = defaultValue;
         }
 
         public string Kind { get; }
-        public string Name { get; }
+        public GH_ParamAccess Access { get; }
         public object? Default { get; }
     }
 
@@ -42,23 +42,23 @@ namespace Grasshopper.Kernel
     {
         internal readonly List<GH_Param> Params = new List<GH_Param>();
 
-        protected int Add(string kind, string name, object? defaultValue)
+        protected int Add(string kind, GH_ParamAccess access, object? defaultValue)
         {
-            Params.Add(new GH_Param(kind, name, defaultValue));
+            Params.Add(new GH_Param(kind, access, defaultValue));
             return Params.Count - 1;
         }
 
-        public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Curve", name, null);
-        public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Mesh", name, null);
+        public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Curve", access, null);
+        public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Mesh", access, null);
     }
 
     public class GH_InputParamManager : GH_OutputParamManager
     {
-        public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Geometry", name, null);
-        public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Point", name, null);
-        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool defaultValue) => Add("Boolean", name, defaultValue);
-        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double defaultValue) => Add("Number", name, defaultValue);
-        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int defaultValue) => Add("Integer", name, defaultValue);
+        public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Geometry", access, null);
+        public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add("Point", access, null);
+        public int AddBooleanParameter(string name, string nickname, string description, GH_ParamAccess access, bool defaultValue) => Add("Boolean", access, defaultValue);
+        public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double defaultValue) => Add("Number", access, defaultValue);
+        public int AddIntegerParameter(string name, string nickname, string description, GH_ParamAccess access, int defaultValue) => Add("Integer", access, defaultValue);
     }
 
     public interface IGH_DataAccess
