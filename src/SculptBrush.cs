@@ -692,6 +692,14 @@ namespace SubDMeshTools
             _referenceMesh.Compact();
             _referenceMesh.Normals.ComputeNormals();
             _referenceMesh.FaceNormals.ComputeFaceNormals();
+
+            // Compact renumbers the vertices, so the tree is rebuilt for the next dab, as
+            // LocalSubdivideMesh does.
+            _vertexTree = new RTree();
+            for (int i = 0; i < _referenceMesh.Vertices.Count; i++)
+            {
+                _vertexTree.Insert((Point3d)_referenceMesh.Vertices[i], i);
+            }
         }
     }
 }

@@ -214,5 +214,15 @@ namespace SubDMeshTools.Tests
             for (int i = 0; i < mesh.Vertices.Count; i++)
                 Assert.Equal(Color.FromArgb((int)(20 * (mesh.Vertices[i].X + 5)), (int)(20 * (mesh.Vertices[i].Y + 5)), 255).ToArgb(), mesh.VertexColors[i].ToArgb());
         }
+
+        [Fact]
+        public void LocalSimplifyCollapsesEdgesAlongAStroke()
+        {
+            StartOn(Grid(), "SmoothBrush");
+            SculptManager.ActiveBrush!.CurrentMode = BrushMode.Simplify;
+            var mesh = Stroke(false, new Point(-2, 4), new Point(0, 4), new Point(2, 4));
+            Assert.InRange(mesh.Vertices.Count, 1, 120);
+            Assert.Equal(mesh.Vertices.Count, mesh.VertexColors.Count);
+        }
     }
 }
