@@ -112,13 +112,11 @@ namespace Grasshopper.Kernel
 
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
         {
-            Name = name;
             NickName = nickname;
             RegisterInputParams(_inputs);
             RegisterOutputParams(_outputs);
         }
 
-        public string Name { get; }
         public string NickName { get; }
         public abstract Guid ComponentGuid { get; }
         public IReadOnlyList<GH_Param> Inputs => _inputs.Params;

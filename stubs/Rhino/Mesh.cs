@@ -196,7 +196,6 @@ namespace Rhino.Geometry
         private readonly Mesh _mesh;
         internal MeshVertexNormalList(Mesh mesh) => _mesh = mesh;
 
-        public int Count => _mesh.N.Count;
         public Vector3d this[int index] => _mesh.N[index];
 
         // Each vertex normal is the average of the normals of the faces around it.
