@@ -71,13 +71,9 @@ namespace SubDMeshTools
             }
 
             // Build fresh spatial index tree for changing topology/vertices
-            _vertexTree = new RTree();
             // The tree maps points to vertex indices of the reference mesh. Any change to its
             // vertex list needs a rebuild, as LocalSubdivideMesh does.
-            for (int i = 0; i < _referenceMesh.Vertices.Count; i++)
-            {
-                _vertexTree.Insert((Point3d)_referenceMesh.Vertices[i], i);
-            }
+            RebuildVertexTree();
 
             _hasPrevCenter = false;
             _dragInitialPositions = new Dictionary<int, Point3d>();
@@ -646,12 +642,7 @@ namespace SubDMeshTools
                 newMesh.Normals.ComputeNormals();
                 newMesh.FaceNormals.ComputeFaceNormals();
                 _referenceMesh = newMesh;
-
-                _vertexTree = new RTree();
-                for (int i = 0; i < _referenceMesh.Vertices.Count; i++)
-                {
-                    _vertexTree.Insert((Point3d)_referenceMesh.Vertices[i], i);
-                }
+                RebuildVertexTree();
             }
             catch (Exception ex)
             {
@@ -695,8 +686,13 @@ namespace SubDMeshTools
 
             // Compact renumbers the vertices, so the tree is rebuilt for the next dab, as
             // LocalSubdivideMesh does.
+            RebuildVertexTree();
+        }
+
+        private void RebuildVertexTree()
+        {
             _vertexTree = new RTree();
-            for (int i = 0; i < _referenceMesh.Vertices.Count; i++)
+            for (int i = 0; i < _referenceMesh!.Vertices.Count; i++)
             {
                 _vertexTree.Insert((Point3d)_referenceMesh.Vertices[i], i);
             }

@@ -146,7 +146,7 @@ namespace Rhino.Geometry
 
         public bool Search(Sphere sphere, EventHandler<RTreeEventArgs> callback)
         {
-            foreach (var item in _items.Where(i => i.Key.DistanceTo(sphere.Center) <= sphere.Radius).ToList())
+            foreach (var item in _items.Where(i => i.Key.DistanceTo(sphere.Center) <= sphere.Radius))
                 callback(this, new RTreeEventArgs { Id = item.Value });
             return true;
         }

@@ -115,8 +115,9 @@ namespace Rhino.Geometry
             {
                 var plane = new Plane(a, Vector3d.CrossProduct(b - a, c - a));
                 Point3d onPlane = plane.ClosestPoint(point);
-                bool inside = new[] { (a, b), (b, c), (c, a) }.All(e => Vector3d.Multiply(Vector3d.CrossProduct(e.Item2 - e.Item1, onPlane - e.Item1), plane.Normal) >= 0);
-                Point3d candidate = inside ? onPlane : new[] { (a, b), (b, c), (c, a) }.Select(e => ClosestOnSegment(point, e.Item1, e.Item2)).OrderBy(p => p.DistanceTo(point)).First();
+                var sides = new[] { (a, b), (b, c), (c, a) };
+                bool inside = sides.All(e => Vector3d.Multiply(Vector3d.CrossProduct(e.Item2 - e.Item1, onPlane - e.Item1), plane.Normal) >= 0);
+                Point3d candidate = inside ? onPlane : sides.Select(e => ClosestOnSegment(point, e.Item1, e.Item2)).OrderBy(p => p.DistanceTo(point)).First();
                 if (double.IsNaN(best.X) || candidate.DistanceTo(point) < best.DistanceTo(point))
                     best = candidate;
             }
@@ -204,8 +205,9 @@ namespace Rhino.Geometry
             var sums = new Vector3d[_mesh.V.Count];
             foreach (var f in _mesh.F)
             {
+                Vector3d normal = _mesh.FaceNormal(f);
                 foreach (int i in f.Corners)
-                    sums[i] += _mesh.FaceNormal(f);
+                    sums[i] += normal;
             }
             for (int i = 0; i < sums.Length; i++)
                 sums[i].Unitize();
@@ -256,9 +258,11 @@ namespace Rhino.Geometry
     public class MeshTopologyEdgeList
     {
         private readonly Mesh _mesh;
-        private List<(int, int)> Edges => _mesh.Edges ??= _mesh.F.SelectMany(f => f.Corners.Select((v, k) => (Math.Min(v, f.Corners[(k + 1) % f.Corners.Length]), Math.Max(v, f.Corners[(k + 1) % f.Corners.Length])))).Distinct().ToList();
+        private List<(int, int)> Edges => _mesh.Edges ??= _mesh.F.SelectMany(f => Sides(f.Corners)).Distinct().ToList();
 
         internal MeshTopologyEdgeList(Mesh mesh) => _mesh = mesh;
+
+        private static IEnumerable<(int, int)> Sides(int[] c) => c.Select((v, k) => (Math.Min(v, c[(k + 1) % c.Length]), Math.Max(v, c[(k + 1) % c.Length])));
 
         public int Count => Edges.Count;
         public Line EdgeLine(int index) => new Line(_mesh.V[Edges[index].Item1], _mesh.V[Edges[index].Item2]);
