@@ -192,21 +192,30 @@ namespace SubDMeshTools
             }
             else if (mode == 2) // Simplify/Remesh local collapse edges
             {
-                List<int> collapseEdges = new List<int>();
+                List<Line> collapseEdges = new List<Line>();
                 for (int i = 0; i < target.TopologyEdges.Count; i++)
                 {
                     Line edgeLine = target.TopologyEdges.EdgeLine(i);
                     // Only edges with both endpoints inside the radius are collapsed.
                     if (edgeLine.From.DistanceTo(center) <= radius && edgeLine.To.DistanceTo(center) <= radius)
                     {
-                        collapseEdges.Add(i);
+                        collapseEdges.Add(edgeLine);
                     }
                 }
 
-                // Collapse each edge
-                foreach (int ei in collapseEdges)
+                // Collapse each edge. Each collapse renumbers the topology edges, so the edge is
+                // found again by its ends; one that an earlier collapse has moved or removed is left.
+                foreach (Line line in collapseEdges)
                 {
-                    target.TopologyEdges.CollapseEdge(ei);
+                    for (int ei = 0; ei < target.TopologyEdges.Count; ei++)
+                    {
+                        Line edgeLine = target.TopologyEdges.EdgeLine(ei);
+                        if (edgeLine.Equals(line) || edgeLine.Equals(new Line(line.To, line.From)))
+                        {
+                            target.TopologyEdges.CollapseEdge(ei);
+                            break;
+                        }
+                    }
                 }
             }
 

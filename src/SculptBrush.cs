@@ -54,6 +54,7 @@ namespace SubDMeshTools
         public bool IsSubD() => _isSubD;
         public Mesh? GetFinalMesh() => _workingMesh;
         public SubD? GetFinalSubD() => _workingSubD;
+        public Guid GetTargetId() => _targetObject.Id;
 
         public override void BeginStroke()
         {
@@ -369,9 +370,10 @@ namespace SubDMeshTools
             {
                 // The SubD is rebuilt from the edited control net on every dab. If creation
                 // returns null, the previous SubD and paint surface stay in place.
-                _workingSubD = SubD.CreateFromMesh(_referenceMesh);
-                if (_workingSubD != null)
+                SubD? rebuiltSubD = SubD.CreateFromMesh(_referenceMesh);
+                if (rebuiltSubD != null)
                 {
+                    _workingSubD = rebuiltSubD;
                     // Create evaluated mesh for collision and visual feedback
                     _paintSurface = Mesh.CreateFromSubD(_workingSubD, 1);
                     _paintSurface.FaceNormals.ComputeFaceNormals();
@@ -654,7 +656,7 @@ namespace SubDMeshTools
         private void LocalSimplifyMesh(Point3d center, double radius)
         {
             // Gather TopologyEdges that lie within the brush radius
-            var affectedEdges = new List<Tuple<int, double>>(); // (edgeIndex, length)
+            var affectedEdges = new List<Tuple<Line, double>>(); // (edgeLine, length)
             for (int i = 0; i < _referenceMesh.TopologyEdges.Count; i++)
             {
                 Line edge = _referenceMesh.TopologyEdges.EdgeLine(i);
@@ -663,7 +665,7 @@ namespace SubDMeshTools
                 // inside the brush.
                 if (edge.From.DistanceTo(center) <= radius && edge.To.DistanceTo(center) <= radius)
                 {
-                    affectedEdges.Add(new Tuple<int, double>(i, edge.Length));
+                    affectedEdges.Add(new Tuple<Line, double>(edge, edge.Length));
                 }
             }
 
@@ -674,9 +676,18 @@ namespace SubDMeshTools
 
             foreach (var entry in sortedEdges)
             {
-                int edgeIdx = entry.Item1;
-                // Collapse edge topology
-                _referenceMesh.TopologyEdges.CollapseEdge(edgeIdx);
+                // Each collapse renumbers the topology edges, so the edge is found again by its ends;
+                // one that an earlier collapse has moved or removed is left as it is.
+                for (int edgeIdx = 0; edgeIdx < _referenceMesh.TopologyEdges.Count; edgeIdx++)
+                {
+                    Line edge = _referenceMesh.TopologyEdges.EdgeLine(edgeIdx);
+                    if (edge.Equals(entry.Item1) || edge.Equals(new Line(entry.Item1.To, entry.Item1.From)))
+                    {
+                        // Collapse edge topology
+                        _referenceMesh.TopologyEdges.CollapseEdge(edgeIdx);
+                        break;
+                    }
+                }
             }
 
             // Compact mesh to remove detached/shifted vertices

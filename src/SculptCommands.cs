@@ -18,6 +18,11 @@ namespace SubDMeshTools
 
         public static void StartMode(RhinoDoc doc, RhinoObject targetObject, BrushMode mode)
         {
+            // Running a brush command on another object ends the active session and starts a new
+            // one on that object.
+            if (ActiveBrush != null && ActiveBrush.GetTargetId() != targetObject.Id)
+                StopMode();
+
             // Running a brush command while a session is active either ends it, if the mode is the
             // same, or only swaps the mode and keeps the existing brush, conduit and panel.
             if (ActiveBrush != null)

@@ -252,8 +252,8 @@ namespace Rhino.Geometry
     }
 
     /// <summary>
-    /// Each distinct vertex pair of the faces, in the order first met. Indices stay the same
-    /// through collapses and are listed again once the faces change otherwise.
+    /// Each distinct vertex pair of the faces, in the order first met, listed again whenever the
+    /// faces change, so a collapse renumbers them.
     /// </summary>
     public class MeshTopologyEdgeList
     {
@@ -271,8 +271,6 @@ namespace Rhino.Geometry
         public bool CollapseEdge(int index)
         {
             var (keep, drop) = Edges[index];
-            if (keep == drop)
-                return false;
             _mesh.V[keep] = (_mesh.V[keep] + _mesh.V[drop]) * 0.5;
             int Map(int i) => i == drop ? keep : i;
             var faces = new List<MeshFace>();
@@ -283,7 +281,7 @@ namespace Rhino.Geometry
                     faces.Add(new MeshFace(c[0], c[1], c[2], c[c.Length - 1]));
             }
             _mesh.F = faces;
-            _mesh.Edges = Edges.Select(e => (Math.Min(Map(e.Item1), Map(e.Item2)), Math.Max(Map(e.Item1), Map(e.Item2)))).ToList();
+            _mesh.Edges = null;
             return true;
         }
     }
