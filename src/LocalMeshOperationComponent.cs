@@ -167,7 +167,7 @@ namespace SubDMeshTools
                     Point3d fc = target.Faces.GetFaceCenter(fi);
                     // The centre vertex is added before the face is removed, because the face's
                     // centre is read from the face while it still exists.
-                    int center_idx = target.Vertices.Add(fc);
+                    int centerIdx = target.Vertices.Add(fc);
 
                     if (f.IsTriangle)
                     {
@@ -175,18 +175,18 @@ namespace SubDMeshTools
                         target.Faces.RemoveAt(fi);
                         // Each new triangle keeps the original edge order and then the centre, so
                         // it keeps the winding and normal direction of the face it replaces.
-                        target.Faces.AddFace(v0, v1, center_idx);
-                        target.Faces.AddFace(v1, v2, center_idx);
-                        target.Faces.AddFace(v2, v0, center_idx);
+                        target.Faces.AddFace(v0, v1, centerIdx);
+                        target.Faces.AddFace(v1, v2, centerIdx);
+                        target.Faces.AddFace(v2, v0, centerIdx);
                     }
                     else if (f.IsQuad)
                     {
                         int v0 = f.A, v1 = f.B, v2 = f.C, v3 = f.D;
                         target.Faces.RemoveAt(fi);
-                        target.Faces.AddFace(v0, v1, center_idx);
-                        target.Faces.AddFace(v1, v2, center_idx);
-                        target.Faces.AddFace(v2, v3, center_idx);
-                        target.Faces.AddFace(v3, v0, center_idx);
+                        target.Faces.AddFace(v0, v1, centerIdx);
+                        target.Faces.AddFace(v1, v2, centerIdx);
+                        target.Faces.AddFace(v2, v3, centerIdx);
+                        target.Faces.AddFace(v3, v0, centerIdx);
                     }
                 }
             }

@@ -217,11 +217,11 @@ namespace SubDMeshTools
                 {
                     case BrushMode.Smooth:
                         // Laplacian smoothing: move vertex towards average neighbor position
-                        var topEdges = _referenceMesh.Vertices.GetVertexFaces(index);
-                        if (topEdges == null || topEdges.Length == 0) continue;
+                        var vertexFaces = _referenceMesh.Vertices.GetVertexFaces(index);
+                        if (vertexFaces == null || vertexFaces.Length == 0) continue;
 
                         var neighborIndices = new HashSet<int>();
-                        foreach (int faceIndex in topEdges)
+                        foreach (int faceIndex in vertexFaces)
                         {
                             // Neighbours are gathered from every face touching the vertex. The
                             // HashSet drops vertices shared by several faces so each neighbour
@@ -404,8 +404,8 @@ namespace SubDMeshTools
             var affectedFaces = new List<int>();
             for (int i = 0; i < _referenceMesh.Faces.Count; i++)
             {
-                Point3d center_face = _referenceMesh.Faces.GetFaceCenter(i);
-                if (center_face.DistanceTo(center) <= radius)
+                Point3d faceCenter = _referenceMesh.Faces.GetFaceCenter(i);
+                if (faceCenter.DistanceTo(center) <= radius)
                 {
                     affectedFaces.Add(i);
                 }
