@@ -82,7 +82,7 @@ namespace SubDMeshTools
                 RTree tree = new RTree();
                 for (int i = 0; i < target.Vertices.Count; i++)
                 {
-                    tree.Insert((Point3d)target.Vertices[i], i);
+                    tree.Insert(target.Vertices[i], i);
                 }
 
                 List<int> affectedVerts = new List<int>();
@@ -129,7 +129,7 @@ namespace SubDMeshTools
                     Point3d avg = new Point3d(0, 0, 0);
                     foreach (int ni in neighbors)
                     {
-                        avg += (Point3d)target.Vertices[ni];
+                        avg += target.Vertices[ni];
                     }
                     avg /= neighbors.Count;
 

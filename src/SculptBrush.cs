@@ -143,8 +143,8 @@ namespace SubDMeshTools
                 Vector3d avgNormal = new Vector3d(0, 0, 0);
                 foreach (int index in verticesToProcess)
                 {
-                    avgPoints.Add((Point3d)_referenceMesh.Vertices[index]);
-                    avgNormal += (Vector3d)_referenceMesh.Normals[index];
+                    avgPoints.Add(_referenceMesh.Vertices[index]);
+                    avgNormal += _referenceMesh.Normals[index];
                 }
                 if (avgPoints.Count > 0)
                 {
@@ -157,7 +157,7 @@ namespace SubDMeshTools
 
             foreach (int index in verticesToProcess)
             {
-                Point3d vertex = (Point3d)_referenceMesh.Vertices[index];
+                Point3d vertex = _referenceMesh.Vertices[index];
                 double distance = vertex.DistanceTo(center);
 
                 // This is the exact radius test for each candidate from the tree query. Anything
@@ -188,7 +188,7 @@ namespace SubDMeshTools
                 double baseMove = SavedStrength;
                 if (reverse) baseMove = -baseMove;
 
-                Vector3d normal = (Vector3d)_referenceMesh.Normals[index];
+                Vector3d normal = _referenceMesh.Normals[index];
                 Vector3d moveVector = new Vector3d(0, 0, 0);
 
                 // Exclusion Mask: Use vertex colors to lock the area (Paint black = 0.0 = locked)
@@ -238,7 +238,7 @@ namespace SubDMeshTools
                         Point3d avgNeighbor = new Point3d(0, 0, 0);
                         foreach (int n in neighborIndices)
                         {
-                            avgNeighbor += (Point3d)_referenceMesh.Vertices[n];
+                            avgNeighbor += _referenceMesh.Vertices[n];
                         }
                         avgNeighbor /= neighborIndices.Count;
 
@@ -249,8 +249,7 @@ namespace SubDMeshTools
                         break;
 
                     case BrushMode.Inflate:
-                        moveVector = normal;
-                        updatedPositions[index] = vertex + moveVector * baseMove * factor * invLock;
+                        updatedPositions[index] = vertex + normal * baseMove * factor * invLock;
                         break;
 
                     case BrushMode.Clay:
@@ -459,8 +458,8 @@ namespace SubDMeshTools
                 string[] parts = edge.Split('-');
                 int vA = int.Parse(parts[0]);
                 int vB = int.Parse(parts[1]);
-                Point3d pA = (Point3d)_referenceMesh.Vertices[vA];
-                Point3d pB = (Point3d)_referenceMesh.Vertices[vB];
+                Point3d pA = _referenceMesh.Vertices[vA];
+                Point3d pB = _referenceMesh.Vertices[vB];
                 Point3d pMid = (pA + pB) * 0.5;
                 int newVertIdx = newMesh.Vertices.Add(pMid);
                 edgeMap[edge] = newVertIdx;
@@ -573,10 +572,10 @@ namespace SubDMeshTools
                             int mAB = edgeMap[eA]; int mBC = edgeMap[eB];
                             int mCD = edgeMap[eC2]; int mDA = edgeMap[eD];
 
-                            Point3d pA = (Point3d)_referenceMesh.Vertices[a];
-                            Point3d pB = (Point3d)_referenceMesh.Vertices[b];
-                            Point3d pC = (Point3d)_referenceMesh.Vertices[c];
-                            Point3d pD = (Point3d)_referenceMesh.Vertices[d];
+                            Point3d pA = _referenceMesh.Vertices[a];
+                            Point3d pB = _referenceMesh.Vertices[b];
+                            Point3d pC = _referenceMesh.Vertices[c];
+                            Point3d pD = _referenceMesh.Vertices[d];
                             Point3d pCenter = (pA + pB + pC + pD) * 0.25;
                             int cIdx = newMesh.Vertices.Add(pCenter);
 
@@ -602,7 +601,7 @@ namespace SubDMeshTools
                             // collected in order around the boundary and fanned into triangles
                             // around a new centre vertex. This keeps the face matched to split
                             // neighbours.
-                            System.Collections.Generic.List<int> bounds = new System.Collections.Generic.List<int>();
+                            var bounds = new List<int>();
                             bounds.Add(a);
                             if (sA) bounds.Add(edgeMap[eA]);
                             bounds.Add(b);
@@ -612,10 +611,10 @@ namespace SubDMeshTools
                             bounds.Add(d);
                             if (sD) bounds.Add(edgeMap[eD]);
 
-                            Point3d pA = (Point3d)_referenceMesh.Vertices[a];
-                            Point3d pB = (Point3d)_referenceMesh.Vertices[b];
-                            Point3d pC = (Point3d)_referenceMesh.Vertices[c];
-                            Point3d pD = (Point3d)_referenceMesh.Vertices[d];
+                            Point3d pA = _referenceMesh.Vertices[a];
+                            Point3d pB = _referenceMesh.Vertices[b];
+                            Point3d pC = _referenceMesh.Vertices[c];
+                            Point3d pD = _referenceMesh.Vertices[d];
                             Point3d pCenter = (pA + pB + pC + pD) * 0.25;
                             int cIdx = newMesh.Vertices.Add(pCenter);
 
@@ -705,7 +704,7 @@ namespace SubDMeshTools
             _vertexTree = new RTree();
             for (int i = 0; i < _referenceMesh!.Vertices.Count; i++)
             {
-                _vertexTree.Insert((Point3d)_referenceMesh.Vertices[i], i);
+                _vertexTree.Insert(_referenceMesh.Vertices[i], i);
             }
         }
     }
