@@ -126,7 +126,7 @@ namespace SubDMeshTools
 
                     if (neighbors.Count == 0) continue;
 
-                    Point3d avg = new Point3d(0, 0, 0);
+                    Point3d avg = Point3d.Origin;
                     foreach (int ni in neighbors)
                     {
                         avg += target.Vertices[ni];

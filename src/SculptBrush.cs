@@ -140,7 +140,7 @@ namespace SubDMeshTools
             if (mode == BrushMode.Flatten || mode == BrushMode.Scrape)
             {
                 var avgPoints = new List<Point3d>();
-                Vector3d avgNormal = new Vector3d(0, 0, 0);
+                Vector3d avgNormal = Vector3d.Zero;
                 foreach (int index in verticesToProcess)
                 {
                     avgPoints.Add(_referenceMesh.Vertices[index]);
@@ -189,7 +189,7 @@ namespace SubDMeshTools
                 if (reverse) baseMove = -baseMove;
 
                 Vector3d normal = _referenceMesh.Normals[index];
-                Vector3d moveVector = new Vector3d(0, 0, 0);
+                Vector3d moveVector = Vector3d.Zero;
 
                 // Exclusion Mask: Use vertex colors to lock the area (Paint black = 0.0 = locked)
                 double maskVal = 0.0; // Default to unlocked when there are no vertex colors
@@ -235,7 +235,7 @@ namespace SubDMeshTools
 
                         if (neighborIndices.Count == 0) continue;
 
-                        Point3d avgNeighbor = new Point3d(0, 0, 0);
+                        Point3d avgNeighbor = Point3d.Origin;
                         foreach (int n in neighborIndices)
                         {
                             avgNeighbor += _referenceMesh.Vertices[n];

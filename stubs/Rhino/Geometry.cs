@@ -16,6 +16,7 @@ namespace Rhino.Geometry
             Z = z;
         }
 
+        public static Vector3d Zero => new Vector3d(0, 0, 0);
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
